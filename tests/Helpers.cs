@@ -76,6 +76,15 @@ namespace SecNetLabor.Tests
             reader = new StreamReader(client.GetStream(), Encoding.UTF8);
         }
 
+        // Reads hello and the snapshot up to the instance list; the stream is then registered
+        // for broadcasts right after.
+        public Events Ready()
+        {
+            Wait("instances", null);
+            Thread.Sleep(200);
+            return this;
+        }
+
         public Dictionary<string, object> Next()
         {
             string line;
