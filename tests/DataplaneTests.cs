@@ -16,12 +16,12 @@ namespace SecNetLabor.Tests
             "{\"ip\":\"10.0.1.20\",\"name\":\"hx\",\"sw\":\"sw1\",\"vlan\":20}";
         static readonly byte[] H1 = Mac(1), H2 = Mac(2), HX = Mac(3);
 
-        // Der Plan wie ihn die Seite sendet: {"net":{...}} über Plcsim.Config an Dataplane.Configure
+        // Der Plan wie ihn die Seite sendet: /api/cmd {type:"config", net} über Plcsim.Command an
+        // Dataplane.Configure (ohne plcsim-bridge.exe meldet Command das, der Plan gilt trotzdem)
         void Plan(string switches, string hosts)
         {
-            var m = Program.Json.Deserialize<Dictionary<string, object>>("{\"net\":{\"switches\":[" + switches + "],\"hosts\":[" + hosts + "]}}");
+            Plcsim.Command("{\"type\":\"config\",\"net\":{\"switches\":[" + switches + "],\"hosts\":[" + hosts + "]}}");
             Dataplane.ResetForTest();
-            Dataplane.Configure(m["net"]);
             Dataplane.TestSend = f => sent.Add(f);
         }
 
