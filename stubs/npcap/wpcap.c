@@ -67,8 +67,8 @@ int pcap_findalldevs(pcap_if_t **alldevs, char *errbuf)
 int pcap_next_ex(pcap_t *p, struct pcap_pkthdr **header, const u_char **data)
 {
     static __thread struct npcap_pkthdr h;
-    int (*real)(pcap_t *, struct pcap_pkthdr **, const u_char **) =
-        (int (*)(pcap_t *, struct pcap_pkthdr **, const u_char **))libpcap("pcap_next_ex");
+    static int (*real)(pcap_t *, struct pcap_pkthdr **, const u_char **);   /* looked up once */
+    if (!real) real = (int (*)(pcap_t *, struct pcap_pkthdr **, const u_char **))libpcap("pcap_next_ex");
     struct pcap_pkthdr *lh;
     int r = real(p, &lh, data);
     if (r == 0 && timeout_ms > 0) {
