@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using SecNetLabor;
 using Xunit;
 
@@ -75,6 +77,28 @@ namespace SecNetLabor.Tests
             Assert.False((bool)r["ok"]);
             Assert.Equal("ungültige Maske: 255.0.255.0", r["error"]);
             Assert.False(File.Exists(table));
+        }
+
+        // Program.Main ohne Browser: Beenden, während das Adressfeld des Starts noch offen ist,
+        // entfernt die Routen und beendet Main (braucht eine X-Anzeige).
+        [Fact]
+        public void QuitWhileTheStartBoxIsOpenEndsMain()
+        {
+            Server.Start();
+            string before = Program.Token, answer;
+            var main = new Thread(delegate () {
+                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+            }) { IsBackground = true };
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            // Das Symbol im Infobereich entsteht nach dem Steuerelement, über das Beenden läuft.
+            Assert.True(Wait.Until(() => typeof(Program).GetField("tray", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) != null));
+            Assert.NotEqual(before, Program.Token);
+            Server.Post("/api/pc", "{\"type\":\"connect\",\"gateway\":\"10.0.1.1\"," + Routes + "}", out answer);
+            Assert.NotEqual("", Table());
+            Server.Post("/api/cmd", "{\"type\":\"quit\"}", out answer);
+            Assert.True(main.Join(10000));
+            Assert.Equal("", Table());
         }
     }
 }

@@ -127,8 +127,9 @@ namespace SecNetLabor {
             OpenWindow();
 
             // Application.Run without a form keeps the message loop running after the browser
-            // window closes. Only Quit ends it.
-            Application.Run();
+            // window closes. Only Quit ends it; if Quit already ran while the start's message box
+            // was open, the loop is not entered at all.
+            if (!quitting) Application.Run();
         }
 
         public static string Url {
