@@ -184,16 +184,22 @@ namespace SecNetLabor.Tests
         [Fact]
         public void StaticRouteHandsOverToTheNextSwitch()
         {
-            Plan(Switch(",\"policy\":\"allow\",\"routes\":[{\"net\":\"10.0.3.0\",\"mask\":\"255.255.255.0\",\"via\":\"10.9.9.2\"}]",
-                    "{\"id\":10,\"ip\":\"10.0.1.1\",\"mask\":\"255.255.255.0\"},{\"id\":99,\"ip\":\"10.9.9.1\",\"mask\":\"255.255.255.0\"}") +
-                ",{\"id\":\"sw2\",\"name\":\"S2\",\"routing\":true,\"policy\":\"allow\",\"vlans\":[{\"id\":99,\"ip\":\"10.9.9.2\",\"mask\":\"255.255.255.0\"},{\"id\":30,\"ip\":\"10.0.3.1\",\"mask\":\"255.255.255.0\"}]}",
-                "{\"ip\":\"10.0.1.10\",\"name\":\"h1\",\"sw\":\"sw1\",\"vlan\":10},{\"ip\":\"10.0.3.10\",\"name\":\"h3\",\"sw\":\"sw2\",\"vlan\":30}");
+            string sw2 = ",{\"id\":\"sw2\",\"name\":\"S2\",\"routing\":true,\"stateful\":true,\"policy\":\"allow\",\"vlans\":[{\"id\":99,\"ip\":\"10.9.9.2\",\"mask\":\"255.255.255.0\"},{\"id\":30,\"ip\":\"10.0.3.1\",\"mask\":\"255.255.255.0\"}]}";
+            string sw1 = Switch(",\"policy\":\"allow\",\"routes\":[{\"net\":\"10.0.3.0\",\"mask\":\"255.255.255.0\",\"via\":\"10.9.9.2\"}]",
+                "{\"id\":10,\"ip\":\"10.0.1.1\",\"mask\":\"255.255.255.0\"},{\"id\":99,\"ip\":\"10.9.9.1\",\"mask\":\"255.255.255.0\"}");
+            const string hosts = "{\"ip\":\"10.0.1.10\",\"name\":\"h1\",\"sw\":\"sw1\",\"vlan\":10},{\"ip\":\"10.0.3.10\",\"name\":\"h3\",\"sw\":\"sw2\",\"vlan\":30}";
+            Plan(sw1 + sw2, hosts);
             Learn(Mac(3), "10.0.3.10");
             In(Ip(Svi(0, 10), H1, "10.0.1.10", "10.0.3.10", 1, 4, 0));
             var f = Assert.Single(sent);
             Assert.Equal(Mac(3), Sub(f, 0, 6));
             Assert.Equal(Svi(1, 30), Sub(f, 6, 6));
             ValidIp(f);
+            // S1 lässt den Fluss zu, S2 verwirft ihn nach seiner eigenen Standardrichtlinie
+            Plan(sw1 + sw2.Replace("\"policy\":\"allow\"", "\"policy\":\"drop\""), hosts);
+            Learn(Mac(3), "10.0.3.10");
+            In(Ip(Svi(0, 10), H1, "10.0.1.10", "10.0.3.10", 1, 4, 0));
+            Assert.Empty(sent);
         }
 
         [Fact]

@@ -28,7 +28,10 @@ namespace SecNetLabor
         public void Start()
         {
             if (Closed) return;
-            // Each call creates a new Process, including after an automatic restart.
+            // Each call creates a new Process, including after an automatic restart; the old one
+            // is disposed with its input pipe, which Dispose leaves open once used, so handles
+            // and pipes do not pile up.
+            if (proc != null) { try { proc.StandardInput.Close(); } catch { } proc.Dispose(); }
             var start = new ProcessStartInfo(Plcsim.BridgeExe);
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
@@ -84,6 +87,7 @@ namespace SecNetLabor
             // The helper gets 800 ms to exit after "quit" before it is killed.
             try { if (proc != null && !proc.HasExited && !proc.WaitForExit(800)) proc.Kill(); }
             catch { }
+            if (proc != null) { try { proc.StandardInput.Close(); } catch { } proc.Dispose(); }
         }
     }
 }

@@ -227,10 +227,11 @@ namespace SecNetLabor {
                 // interleave on one stream. One slow client holds back every other broadcast.
                 Monitor.Enter(SseGate, ref taken);
                 // The list is walked backwards so that removing a writer whose connection has
-                // broken does not skip the next one.
+                // broken does not skip the next one. Its connection is closed here, since Handle
+                // left it open.
                 for (int i = sse.Count - 1; i >= 0; i--) {
                     try { sse[i].Write(frame); sse[i].Flush(); }
-                    catch { sse.RemoveAt(i); }
+                    catch { try { sse[i].Close(); } catch { } sse.RemoveAt(i); }
                 }
             } finally {
                 if (taken) Monitor.Exit(SseGate);
@@ -311,13 +312,18 @@ namespace SecNetLabor {
                     // set for the request head is removed.
                     ns.ReadTimeout = System.Threading.Timeout.Infinite;
                     System.IO.StreamWriter sw = new System.IO.StreamWriter(ns, new UTF8Encoding(false));
-                    sw.Write("data: " + Program.Json.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "type", "hello" } }) + "\n\n");
-                    // A new listener first gets "hello" and then the current state, so it does not
-                    // have to wait for the next change.
-                    foreach (object item in Plcsim.Snapshot()) sw.Write("data: " + Program.Json.Serialize(item) + "\n\n");
-                    sw.Flush();
                     bool taken = false;
-                    try { Monitor.Enter(SseGate, ref taken); sse.Add(sw); } finally { if (taken) Monitor.Exit(SseGate); }
+                    try {
+                        // SseGate is held from the snapshot until the writer is in the list, so no
+                        // broadcast falls between the two.
+                        Monitor.Enter(SseGate, ref taken);
+                        sw.Write("data: " + Program.Json.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "type", "hello" } }) + "\n\n");
+                        // A new listener first gets "hello" and then the current state, so it does not
+                        // have to wait for the next change.
+                        foreach (object item in Plcsim.Snapshot()) sw.Write("data: " + Program.Json.Serialize(item) + "\n\n");
+                        sw.Flush();
+                        sse.Add(sw);
+                    } finally { if (taken) Monitor.Exit(SseGate); }
                     sseKeep = true;
                 } else if (method == "POST" && path == "/api/file") {
                     if (contentLength <= 0 || contentLength > 4 * 1024 * 1024) { Send(ns, 400, "text/plain", "bad length"); return; }

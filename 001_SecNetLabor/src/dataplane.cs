@@ -640,7 +640,9 @@ namespace SecNetLabor
         private static bool Firewall(SwCfg sw, Svi vin, Svi vout, Pkt p)
         {
             DateTime now = DateTime.UtcNow;
-            string key = p.Key, rev = p.RevKey;
+            // Conntrack is kept per switch, so a flow allowed by one switch still meets the rules
+            // of the next.
+            string key = sw.Id + "|" + p.Key, rev = sw.Id + "|" + p.RevKey;
             if (sw.Stateful)
             {
                 // Both directions of an allowed flow pass, and each hit refreshes the 120 s expiry
