@@ -55,8 +55,8 @@ namespace SecNetLabor
             WebServer.Broadcast(StatusMsg());
         }
 
-        private static Dictionary<string, object> D(object o) { return o as Dictionary<string, object>; }
-        private static IEnumerable<Dictionary<string, object>> L(Dictionary<string, object> m, string k)
+        private static Dictionary<string, object> Dict(object o) { return o as Dictionary<string, object>; }
+        private static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> m, string k)
         {
             if (m == null) yield break;
             object l;
@@ -71,7 +71,7 @@ namespace SecNetLabor
                 if (d != null) yield return d;
             }
         }
-        private static string S(Dictionary<string, object> m, string k)
+        private static string Str(Dictionary<string, object> m, string k)
         {
             object v;
             return m != null && m.TryGetValue(k, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : "";
@@ -80,7 +80,7 @@ namespace SecNetLabor
         /// Convert.ToString of a bool yields "True", so only real booleans (or that exact text)
         /// count as set.
         /// </summary>
-        private static bool B(Dictionary<string, object> m, string k) { return S(m, k) == "True"; }
+        private static bool Bool(Dictionary<string, object> m, string k) { return Str(m, k) == "True"; }
 
         // "10.0.0.0/24" oder "10.0.0.0" → Netzadresse (aufs Netz normiert) + Prefix
         private static bool ParseNet(string spec, out uint b, out int pre)
@@ -102,92 +102,92 @@ namespace SecNetLabor
 
         public static void Configure(object netObj)
         {
-            var net = D(netObj);
+            var net = Dict(netObj);
             if (net == null) return;
             var c = new NetCfg();
             int n = 0;
-            foreach (var sw in L(net, "switches"))
+            foreach (var sw in Items(net, "switches"))
             {
                 // The switch index n must fit in one MAC byte, which the limit of 200 guarantees.
                 if (n >= 200) break;
                 var s = new SwCfg();
-                s.Id = S(sw, "id");
-                s.Name = S(sw, "name");
-                s.Routing = B(sw, "routing");
-                s.Stateful = B(sw, "stateful");
-                s.PolicyAllow = S(sw, "policy") == "allow";
-                foreach (var r in L(sw, "rules"))
+                s.Id = Str(sw, "id");
+                s.Name = Str(sw, "name");
+                s.Routing = Bool(sw, "routing");
+                s.Stateful = Bool(sw, "stateful");
+                s.PolicyAllow = Str(sw, "policy") == "allow";
+                foreach (var r in Items(sw, "rules"))
                 {
                     var rule = new FwRule();
-                    rule.On = B(r, "on"); rule.Log = B(r, "log");
-                    rule.Allow = S(r, "action") == "allow";
-                    rule.From = S(r, "from"); rule.To = S(r, "to");
-                    rule.Src = S(r, "src"); rule.Dst = S(r, "dst");
-                    rule.Proto = S(r, "proto");
-                    rule.Port = S(r, "port").Trim();
-                    rule.SPort = S(r, "sport").Trim();
+                    rule.On = Bool(r, "on"); rule.Log = Bool(r, "log");
+                    rule.Allow = Str(r, "action") == "allow";
+                    rule.From = Str(r, "from"); rule.To = Str(r, "to");
+                    rule.Src = Str(r, "src"); rule.Dst = Str(r, "dst");
+                    rule.Proto = Str(r, "proto");
+                    rule.Port = Str(r, "port").Trim();
+                    rule.SPort = Str(r, "sport").Trim();
                     s.Rules.Add(rule);
                 }
-                foreach (var rt in L(sw, "routes"))
+                foreach (var rt in Items(sw, "routes"))
                 {
                     var rr = new StaticRoute();
-                    rr.Pre = Ip4.MaskToPrefix(S(rt, "mask"));
-                    if (rr.Pre < 0 || !Ip4.TryParse(S(rt, "net"), out rr.Net) || !Ip4.TryParse(S(rt, "via"), out rr.Via)) continue;
+                    rr.Pre = Ip4.MaskToPrefix(Str(rt, "mask"));
+                    if (rr.Pre < 0 || !Ip4.TryParse(Str(rt, "net"), out rr.Net) || !Ip4.TryParse(Str(rt, "via"), out rr.Via)) continue;
                     s.Routes.Add(rr);
                 }
                 object no2;
-                var natMap = sw.TryGetValue("nat", out no2) ? D(no2) : null;
-                foreach (var d in L(natMap, "d"))
+                var natMap = sw.TryGetValue("nat", out no2) ? Dict(no2) : null;
+                foreach (var d in Items(natMap, "d"))
                 {
                     if (s.DNat.Count >= 64) break;
                     var rr = new NatD();
-                    if (B(d, "napt"))
+                    if (Bool(d, "napt"))
                     {
                         rr.IsNapt = true;
-                        rr.Proto = S(d, "proto") == "udp" ? 17 : 6;
-                        int.TryParse(S(d, "eport"), out rr.EPort);
-                        int.TryParse(S(d, "iport"), out rr.IPort);
+                        rr.Proto = Str(d, "proto") == "udp" ? 17 : 6;
+                        int.TryParse(Str(d, "eport"), out rr.EPort);
+                        int.TryParse(Str(d, "iport"), out rr.IPort);
                         if (rr.EPort < 1 || rr.EPort > 65535 || rr.IPort < 1 || rr.IPort > 65535) continue;
                         uint ib; int ipre;
                         // A port-forward target must be a single host. Any prefix other than 32
                         // drops the entry.
-                        if (!ParseNet(S(d, "to"), out ib, out ipre) || ipre != 32) continue;
+                        if (!ParseNet(Str(d, "to"), out ib, out ipre) || ipre != 32) continue;
                         rr.ToBase = ib; rr.Pre = 32;
                     }
                     else
                     {
                         int ipre; uint ib;
-                        if (!ParseNet(S(d, "from"), out rr.FromBase, out ipre) ||
-                            !ParseNet(S(d, "to"), out ib, out int pre2) || pre2 != ipre) continue;
+                        if (!ParseNet(Str(d, "from"), out rr.FromBase, out ipre) ||
+                            !ParseNet(Str(d, "to"), out ib, out int pre2) || pre2 != ipre) continue;
                         rr.Pre = ipre; rr.ToBase = ib;
                     }
-                    rr.Zone = S(d, "zone");
-                    rr.Src = S(d, "src");
+                    rr.Zone = Str(d, "zone");
+                    rr.Src = Str(d, "src");
                     s.DNat.Add(rr);
                 }
-                foreach (var x in L(natMap, "s"))
+                foreach (var x in Items(natMap, "s"))
                 {
                     if (s.SNat.Count >= 64) break;
                     var rr = new NatS();
-                    rr.Masq = B(x, "masq");
-                    rr.Zone = S(x, "zone");
-                    rr.FromSpec = S(x, "from");
+                    rr.Masq = Bool(x, "masq");
+                    rr.Zone = Str(x, "zone");
+                    rr.FromSpec = Str(x, "from");
                     if (rr.Masq) { rr.Pre = 0; }
                     else
                     {
                         if (!ParseNet(rr.FromSpec, out rr.FromBase, out rr.Pre) ||
-                            !ParseNet(S(x, "to"), out uint tb, out int tp) || tp != rr.Pre) continue;
+                            !ParseNet(Str(x, "to"), out uint tb, out int tp) || tp != rr.Pre) continue;
                         rr.ToBase = tb;
                     }
                     s.SNat.Add(rr);
                 }
-                foreach (var v in L(sw, "vlans"))
+                foreach (var v in Items(sw, "vlans"))
                 {
                     var sv = new Svi();
-                    sv.Pre = Ip4.MaskToPrefix(S(v, "mask"));
+                    sv.Pre = Ip4.MaskToPrefix(Str(v, "mask"));
                     int vid;
-                    if (!int.TryParse(S(v, "id"), out vid) || vid < 1 || vid > 4094 ||
-                        sv.Pre < 0 || !Ip4.TryParse(S(v, "ip"), out sv.Ip)) continue;
+                    if (!int.TryParse(Str(v, "id"), out vid) || vid < 1 || vid > 4094 ||
+                        sv.Pre < 0 || !Ip4.TryParse(Str(v, "ip"), out sv.Ip)) continue;
                     sv.Sw = s.Id;
                     sv.Vlan = vid;
                     // The locally administered 02:5E:5C prefix lets Ours recognise these MACs. The
@@ -200,14 +200,14 @@ namespace SecNetLabor
                 c.Switches.Add(s);
                 n++;
             }
-            foreach (var h in L(net, "hosts"))
+            foreach (var h in Items(net, "hosts"))
             {
                 var hc = new HostCfg();
-                if (!Ip4.TryParse(S(h, "ip"), out hc.Ip)) continue;
-                int.TryParse(S(h, "vlan"), out hc.Vlan);
-                hc.Name = S(h, "name");
-                hc.Sw = S(h, "sw");
-                hc.Down = B(h, "down");
+                if (!Ip4.TryParse(Str(h, "ip"), out hc.Ip)) continue;
+                int.TryParse(Str(h, "vlan"), out hc.Vlan);
+                hc.Name = Str(h, "name");
+                hc.Sw = Str(h, "sw");
+                hc.Down = Bool(h, "down");
                 // If an IP is listed twice, the first host entry wins.
                 if (!c.Hosts.ContainsKey(hc.Ip)) c.Hosts[hc.Ip] = hc;
             }
