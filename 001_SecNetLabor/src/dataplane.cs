@@ -135,8 +135,8 @@ namespace SecNetLabor
                     if (rr.Pre < 0 || !Ip4.TryParse(Str(rt, "net"), out rr.Net) || !Ip4.TryParse(Str(rt, "via"), out rr.Via)) continue;
                     s.Routes.Add(rr);
                 }
-                object no2;
-                var natMap = sw.TryGetValue("nat", out no2) ? Dict(no2) : null;
+                object natObj;
+                var natMap = sw.TryGetValue("nat", out natObj) ? Dict(natObj) : null;
                 foreach (var d in Items(natMap, "d"))
                 {
                     if (s.DNat.Count >= 64) break;
@@ -796,14 +796,14 @@ namespace SecNetLabor
         private static void Purge()
         {
             DateTime now = DateTime.UtcNow;
-            foreach (var kv in new List<string>(conntrack.Keys))
-                if ((now - conntrack[kv]).TotalSeconds > 120) conntrack.Remove(kv);
-            foreach (var kv in new List<string>(natFlows.Keys))
-                if ((now - natFlows[kv].Seen).TotalSeconds > 120) natFlows.Remove(kv);
-            foreach (var kv in new List<string>(logged.Keys))
-                if ((now - logged[kv]).TotalSeconds > 10) logged.Remove(kv);
-            foreach (var kv in new List<uint>(arpAsked.Keys))
-                if ((now - arpAsked[kv]).TotalSeconds > 10) arpAsked.Remove(kv);
+            foreach (var key in new List<string>(conntrack.Keys))
+                if ((now - conntrack[key]).TotalSeconds > 120) conntrack.Remove(key);
+            foreach (var key in new List<string>(natFlows.Keys))
+                if ((now - natFlows[key].Seen).TotalSeconds > 120) natFlows.Remove(key);
+            foreach (var key in new List<string>(logged.Keys))
+                if ((now - logged[key]).TotalSeconds > 10) logged.Remove(key);
+            foreach (var key in new List<uint>(arpAsked.Keys))
+                if ((now - arpAsked[key]).TotalSeconds > 10) arpAsked.Remove(key);
             // Frames still queued after up to 30 s without an ARP answer are discarded.
             pending.Clear();  // Host nicht erreichbar? Dann stecken die Pakete still fest
         }
