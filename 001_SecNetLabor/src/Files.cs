@@ -15,7 +15,7 @@ namespace SecNetLabor
         /// Limit is compared with the file length in bytes, so 4 * 1024 * 1024 allows 4,194,304
         /// bytes.
         /// </summary>
-        private const int MaxChars = 4 * 1024 * 1024;
+        private const int MaxBytes = 4 * 1024 * 1024;
         private static string lastPath;
         private static string lastPdf;
 
@@ -65,7 +65,7 @@ namespace SecNetLabor
                     if (path == null) return Result(false, null, null, null);     // abgebrochen
                     // The size is checked before reading so an oversized file is never loaded into
                     // memory.
-                    if (new FileInfo(path).Length > MaxChars)
+                    if (new FileInfo(path).Length > MaxBytes)
                         return Result(false, "Die Datei ist zu groß für ein Projekt.", null, null);
                     string content = File.ReadAllText(path, Encoding.UTF8);
                     lastPath = path;

@@ -331,7 +331,7 @@ namespace SecNetLabor
             var mm = BitRe.Match(addr);
             if (!mm.Success) return "nur Eingangsbits (z. B. E0.3) dürfen geschrieben werden";
             // Group 1 is the byte number, which is checked against the input ranges below.
-            var bit = int.Parse(mm.Groups[1].Value);
+            var byteNo = int.Parse(mm.Groups[1].Value);
             Bridge b;
             lock (Gate)
             {
@@ -345,7 +345,7 @@ namespace SecNetLabor
                         return "Das Station-OK-Bit setzt nur der Simulator";
                     // Inputs inside an inactive range stay locked, so the zeros written by
                     // ApplyGates remain.
-                    if (!r.Active && bit >= r.InStart && bit < r.InStart + r.InLen)
+                    if (!r.Active && byteNo >= r.InStart && byteNo < r.InStart + r.InLen)
                         return "Gesperrt: Die PROFINET-Verbindung zu diesem IO-Device ist laut Planung unterbrochen";
                 }
             }
