@@ -198,7 +198,7 @@ namespace SecNetLabor
                     owner.Size = new System.Drawing.Size(1, 1);
                     owner.Show();
                     owner.Activate();
-                    FileDialog dlg = save ? (FileDialog)new SaveFileDialog() : (FileDialog)new OpenFileDialog();
+                    FileDialog dlg = save ? (FileDialog)new SaveFileDialog() : new OpenFileDialog();
                     using (dlg)
                     {
                         dlg.Title = title;
