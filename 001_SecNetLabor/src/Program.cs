@@ -209,7 +209,7 @@ namespace SecNetLabor {
     }
 
     static class WebServer {
-        static readonly System.Collections.Generic.List<System.IO.StreamWriter> sse = new System.Collections.Generic.List<System.IO.StreamWriter>();
+        static readonly List<StreamWriter> sse = new List<StreamWriter>();
         static readonly object SseGate = new object();
 
         public static void Run(TcpListener listener) {
@@ -296,7 +296,7 @@ namespace SecNetLabor {
                 if (t != Program.Token) { Send(ns, 403, "text/plain; charset=utf-8", Program.L("Zugriff verweigert. Bitte SecNet Labor über das Programm öffnen.", "Access denied. Please open SecNet Labor through the program.", "Accesso negato. Apri SecNet Labor tramite il programma.")); return; }
 
                 if (method == "GET" && (path == "/" || path == "/index.html")) {
-                    string frag = System.IO.File.ReadAllText(System.IO.Path.Combine(Program.BaseDir, "ui\\index.html"), Encoding.UTF8);
+                    string frag = File.ReadAllText(Path.Combine(Program.BaseDir, "ui\\index.html"), Encoding.UTF8);
                     // The token is written into the page so its script can add it to its own API
                     // requests. The token is 32 lowercase hex characters, so it cannot break out
                     // of the quoted JavaScript string.
@@ -310,14 +310,14 @@ namespace SecNetLabor {
                     ns.Write(hdr, 0, hdr.Length);
                     // The connection is mostly idle from here on, so the 10-second read timeout
                     // set for the request head is removed.
-                    ns.ReadTimeout = System.Threading.Timeout.Infinite;
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(ns, new UTF8Encoding(false));
+                    ns.ReadTimeout = Timeout.Infinite;
+                    StreamWriter sw = new StreamWriter(ns, new UTF8Encoding(false));
                     bool taken = false;
                     try {
                         // SseGate is held from the snapshot until the writer is in the list, so no
                         // broadcast falls between the two.
                         Monitor.Enter(SseGate, ref taken);
-                        sw.Write("data: " + Program.Json.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "type", "hello" } }) + "\n\n");
+                        sw.Write("data: " + Program.Json.Serialize(new Dictionary<string, object> { { "type", "hello" } }) + "\n\n");
                         // A new listener first gets "hello" and then the current state, so it does not
                         // have to wait for the next change.
                         foreach (object item in Plcsim.Snapshot()) sw.Write("data: " + Program.Json.Serialize(item) + "\n\n");
@@ -334,14 +334,14 @@ namespace SecNetLabor {
                     while (got < contentLength) { int r = ns.Read(body, got, contentLength - got); if (r <= 0) break; got += r; }
                     // The timeout is removed before the handler runs, so the answer can still be
                     // written if that handler takes longer than 10 seconds.
-                    ns.ReadTimeout = System.Threading.Timeout.Infinite;
+                    ns.ReadTimeout = Timeout.Infinite;
                     Send(ns, 200, "application/json", Program.Json.Serialize(Files.Handle(Encoding.UTF8.GetString(body, 0, got))));
                 } else if (method == "POST" && path == "/api/pc") {
                     if (contentLength <= 0 || contentLength > 64 * 1024) { Send(ns, 400, "text/plain", "bad length"); return; }
                     byte[] body = new byte[contentLength];
                     int got = 0;
                     while (got < contentLength) { int r = ns.Read(body, got, contentLength - got); if (r <= 0) break; got += r; }
-                    ns.ReadTimeout = System.Threading.Timeout.Infinite;
+                    ns.ReadTimeout = Timeout.Infinite;
                     Send(ns, 200, "application/json", Program.Json.Serialize(PcLink.Handle(Encoding.UTF8.GetString(body, 0, got))));
                 } else if (method == "POST" && path == "/api/cmd") {
                     if (contentLength <= 0 || contentLength > 256 * 1024) { Send(ns, 400, "text/plain", "bad length"); return; }
@@ -349,7 +349,7 @@ namespace SecNetLabor {
                     int got = 0;
                     while (got < contentLength) { int r = ns.Read(body, got, contentLength - got); if (r <= 0) break; got += r; }
                     string err = Plcsim.Command(Encoding.UTF8.GetString(body, 0, got));
-                    Send(ns, err == null ? 200 : 400, "application/json", Program.Json.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "ok", err == null }, { "error", err } }));
+                    Send(ns, err == null ? 200 : 400, "application/json", Program.Json.Serialize(new Dictionary<string, object> { { "ok", err == null }, { "error", err } }));
                 } else Send(ns, 404, "text/plain", "Not found");
             } catch { }
             finally { if (!sseKeep) { try { c.Close(); } catch { } } }
@@ -383,7 +383,7 @@ namespace SecNetLabor {
         [DllImport("user32.dll")]
         static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint pid);
         [DllImport("user32.dll", CharSet=CharSet.Unicode)]
-        static extern int GetWindowText(IntPtr hWnd, System.Text.StringBuilder text, int max);
+        static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int max);
         [DllImport("user32.dll")]
         static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
         // Fenster nach ganz oben holen
@@ -448,13 +448,13 @@ namespace SecNetLabor {
         static bool IsOurs(IntPtr hWnd) {
             if (!IsWindowVisible(hWnd)) return false;
             // Der Name allein genügt nicht: das Fenster muss auch zu Edge gehören
-            var t = new System.Text.StringBuilder(64);
+            var t = new StringBuilder(64);
             GetWindowText(hWnd, t, t.Capacity);
             // The full title must equal "SecNet Labor" exactly. Titles are read up to 63
             // characters.
             if (t.ToString() != "SecNet Labor") return false;
             uint pid; GetWindowThreadProcessId(hWnd, out pid);
-            try { return System.Diagnostics.Process.GetProcessById((int)pid).ProcessName.Equals("msedge", StringComparison.OrdinalIgnoreCase); }
+            try { return Process.GetProcessById((int)pid).ProcessName.Equals("msedge", StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
         }
 
