@@ -178,13 +178,13 @@ namespace SecNetLabor
             Bridge b;
             // Ranges are collected under Gate and the writes are sent after it is released, so no
             // Send happens while holding the lock.
-            var shut = new List<IoRange>();
+            var ranges = new List<IoRange>();
             lock (Gate)
             {
                 if (!bridges.TryGetValue(plcId, out b) || !b.Attached) return;
-                foreach (var r in io) if (r.Plc == plcId) shut.Add(r);
+                foreach (var r in io) if (r.Plc == plcId) ranges.Add(r);
             }
-            foreach (var r in shut)
+            foreach (var r in ranges)
             {
                 if (!r.Active)
                     for (var i = 0; i < r.InLen; i++)
