@@ -21,7 +21,7 @@ namespace PlcsimBridge
         /// Each data type requires one suffix letter; "real" with MW0 fails because real needs D,
         /// so the data type and the address must agree.
         /// </summary>
-        static readonly Dictionary<string, string> DtypeSize = new Dictionary<string, string>
+        static readonly Dictionary<string, string> DtypeSuffix = new Dictionary<string, string>
         {
             { "byte", "B" }, { "int", "W" }, { "dint", "D" }, { "real", "D" }, { "time", "D" }
         };
@@ -42,7 +42,7 @@ namespace PlcsimBridge
         {
             addr = null;
             string want;
-            if (dtype == null || !DtypeSize.TryGetValue(dtype.ToLowerInvariant(), out want))
+            if (dtype == null || !DtypeSuffix.TryGetValue(dtype.ToLowerInvariant(), out want))
                 return false;
             Match m = Pattern.Match(addrText ?? "");
             if (!m.Success) return false;
